@@ -10,6 +10,7 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using WinLogProcessor;
 
 namespace LogProcessor;
 
@@ -303,7 +304,7 @@ public class LogForwarder
             if (!IsWindowsEventLog(root))
                 return null;
 
-            var entry = new SyslogEventLogEntryData
+            var entry = new EventLogEntryData
             {
                 EventID = GetString(root, "EventID"),
                 Provider = GetString(root, "SourceName"),
@@ -336,7 +337,7 @@ public class LogForwarder
                 entry.Data = data;
 
             // The trailing newline is already present, so EnqueueMessage does not add another.
-            return JsonSerializer.Serialize(entry, SyslogEventLogJsonContext.Default.SyslogEventLogEntryData) + "\n";
+            return JsonSerializer.Serialize(entry, WinLogJsonContext.Default.EventLogEntryData) + "\n";
         }
         catch
         {
