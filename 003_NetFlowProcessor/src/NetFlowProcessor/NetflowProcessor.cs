@@ -323,6 +323,20 @@ namespace NetFlowProcessor
 
         private static void EvictExpiredTemplates()
         {
+            var now = DateTime.UtcNow;
+            int evicted = 0;
+            foreach (var kvp in Templates)
+            {
+                if (now - kvp.Value.LearnedAt > TemplateTTL && Templates.TryRemove(kvp.Key, out _))
+                {
+                    evicted++;
+                    Logger.Log($"Evicted expired Template: ID {kvp.Key}");
+                }
+            }
+            if (evicted > 0)
+            {
+                SaveTemplatesToDisk();
+            }
         }
 
         private static void LoadTemplatesFromDisk()

@@ -44,4 +44,16 @@ namespace NetFlowProcessor
         public ushort Type { get; set; }
         public ushort Length { get; set; }
     }
+
+    // Source-generated JSON context for the template store and the flow records, whose values are
+    // boxed ushort, uint, byte and string.
+    [JsonSerializable(typeof(Dictionary<ushort, List<FieldDefinition>>))]
+    [JsonSerializable(typeof(Dictionary<string, object>))]
+    [JsonSerializable(typeof(ushort))]
+    [JsonSerializable(typeof(uint))]
+    [JsonSerializable(typeof(byte))]
+    [JsonSerializable(typeof(string))]
+    public partial class NetFlowJsonContext : JsonSerializerContext
+    {
+    }
 }
