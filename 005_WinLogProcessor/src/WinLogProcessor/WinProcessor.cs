@@ -116,21 +116,22 @@ namespace WinLogProcessor
                         eventIdChunks.Add(eventIdArray.Skip(i).Take(20).ToList());
                     }
 
+                    // Every chunk of one pass reads from the position the pass started at.
+                    long passStart = logData.LastRecordId;
                     foreach (var chunk in eventIdChunks)
                     {
                         try
                         {
                             var chunkCsv = string.Join(",", chunk);
-                            string eventFilter = BuildEventQuery(logData.LastRecordId, chunkCsv);
+                            string eventFilter = BuildEventQuery(passStart, chunkCsv);
                             xpathFilter = eventFilter;
                             var eventLogQuery = new EventLogQuery(logName, PathType.LogName, xpathFilter);
 
 
                             // With no saved position the query is unfiltered and reversed, so the
                             // first record read is the newest one. Its ID becomes the position,
-                            // and nothing at or below it is ever sent. Later chunks in the same
-                            // pass already use the filtered query with that new position.
-                            if (logData.LastRecordId == 0)
+                            // and nothing at or below it is ever sent.
+                            if (passStart == 0)
                             {
                                 eventLogQuery = new EventLogQuery(logName, PathType.LogName)
                                 {
@@ -140,7 +141,7 @@ namespace WinLogProcessor
 
                             using var eventLogReader = new EventLogReader(eventLogQuery);
                             EventRecord? eventRecord;
-                            if (logData.LastRecordId == 0)
+                            if (passStart == 0)
                             {
                                 eventRecord = eventLogReader.ReadEvent();
                                 if (eventRecord != null && eventRecord.RecordId.HasValue)
@@ -189,7 +190,7 @@ namespace WinLogProcessor
                                     }
                                     if (eventRecord.RecordId.HasValue)
                                     {
-                                        logData.LastRecordId = eventRecord.RecordId.Value;
+                                        logData.LastRecordId = Math.Max(logData.LastRecordId, eventRecord.RecordId.Value);
                                     }
                                 }
                             }
