@@ -99,7 +99,7 @@ public class NetFlowProcessorTests
         first.WaitForExit();
 
         listen = StartNetFlow(h, "true").Port;
-        Assert.Contains("Loaded 1 NetFlow templates from disk.", h.Log());
+        Harness.WaitFor(() => h.Log().Contains("Loaded 1 NetFlow templates from disk."));
         Send(listen, V9Header(2), DataFlowSet(300));
         Harness.WaitFor(() => h.Log().Contains("No template found for NetFlow templateId 300"));
         Send(listen, V9Header(2), DataFlowSet(256));
