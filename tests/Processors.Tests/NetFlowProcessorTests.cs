@@ -109,9 +109,8 @@ public class NetFlowProcessorTests
     [Fact]
     public void ExpiredTemplatesAreEvictedFromMemoryAndDisk()
     {
-        var dir = Directory.CreateTempSubdirectory("scollector-").FullName;
-        Directory.CreateDirectory(Path.Combine(dir, "SCollector"));
-        Environment.SetEnvironmentVariable("ProgramW6432", dir);
+        using var h = new Harness();
+        Environment.SetEnvironmentVariable("ProgramW6432", h.Dir);
         var type = typeof(FieldDefinition).Assembly.GetType("NetFlowProcessor.NetflowProcessor")!;
         var templates = (ConcurrentDictionary<ushort, (List<FieldDefinition> Fields, DateTime LearnedAt)>)
             type.GetField("Templates", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
@@ -122,7 +121,6 @@ public class NetFlowProcessorTests
         type.GetMethod("EvictExpiredTemplates", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
 
         Assert.Equal(new ushort[] { 301 }, templates.Keys);
-        Assert.Equal("""{"301":[{"Type":8,"Length":4}]}""", File.ReadAllText(Path.Combine(dir, "SCollector", "netflow_templates.json")));
-        Directory.Delete(dir, true);
+        Assert.Equal("""{"301":[{"Type":8,"Length":4}]}""", File.ReadAllText(Path.Combine(h.Dir, "SCollector", "netflow_templates.json")));
     }
 }
