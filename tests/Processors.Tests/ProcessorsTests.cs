@@ -30,6 +30,19 @@ public class ProcessorsTests
     }
 
     [Fact]
+    public void FileTooLargeForADatagramIsDroppedAndTheOthersStillGo()
+    {
+        using var h = new Harness().WithCollector();
+        var folder = Directory.CreateDirectory(Path.Combine(h.Dir, "in")).FullName;
+        File.WriteAllText(Path.Combine(folder, "big.log"), new string('x', 70000));
+        File.WriteAllText(Path.Combine(folder, "small.log"), "small file");
+        var run = h.Start("Processors", "127.0.0.1", h.CollectorPort.ToString(), "t1", "true", folder, "*.log", "web");
+        Assert.True(run.Process.WaitForExit(Harness.Wait));
+        Assert.Equal(0, run.Process.ExitCode);
+        Assert.Equal(new[] { "web -- t1 -- small file" }, h.Lines(TimeSpan.FromSeconds(1)));
+    }
+
+    [Fact]
     public void MissingFolderExitsWithOneAndIsLogged()
     {
         using var h = new Harness();

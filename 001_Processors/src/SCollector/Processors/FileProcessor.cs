@@ -53,7 +53,8 @@ namespace SCollector.Processors
                 // Example: tag "web", tenant "t1" and content "hello" give "web -- t1 -- hello".
                 var msg = $"{appTag} -- {tenantId} -- {fileContent}";
                 // Files are sent one at a time. A thrown error stops the remaining files, but a
-                // TLS send that gives up returns normally and the next file still goes.
+                // TLS send that gives up, or a file too large for a UDP datagram, returns normally
+                // and the next file still goes.
                 await SendMessageAsync(msg, useUDP);
             }
         }
@@ -69,7 +70,16 @@ namespace SCollector.Processors
                 {
                     // UDP gives no delivery confirmation and this path never retries.
                     var data = Encoding.UTF8.GetBytes(message);
-                    await udpClient.SendAsync(data, data.Length, serverHost, serverPort);
+                    try
+                    {
+                        await udpClient.SendAsync(data, data.Length, serverHost, serverPort);
+                    }
+                    catch (SocketException ex) when (ex.SocketErrorCode == SocketError.MessageSize)
+                    {
+                        // A message too large for one datagram (about 64 KB) is dropped, and the
+                        // caller carries on with the next file.
+                        Console.Error.WriteLine($"[{DateTime.UtcNow}] UDP send failed, message of {data.Length} bytes dropped: {ex.Message}");
+                    }
                 }
             }
             else
