@@ -45,6 +45,13 @@ public class LogProcessorTests
         Assert.Equal("An account logged on.", root.GetProperty("Message").GetString());
         Assert.Equal("""{"TargetUserName":"bob","LogonType":"3"}""", root.GetProperty("Data").GetRawText());
         Assert.Equal("ten2", root.GetProperty("tid").GetString());
+
+        // Event collectors usually write EventID and RecordNumber as JSON numbers.
+        using (var udp = new UdpClient())
+            udp.Send(Encoding.UTF8.GetBytes("""{"SourceModuleType":"im_msvistalog","EventID":4625,"RecordNumber":78}"""), "127.0.0.1", listen);
+        root = JsonDocument.Parse(h.Next(l => l.StartsWith("{\"EventID\""))).RootElement;
+        Assert.Equal("4625", root.GetProperty("EventID").GetString());
+        Assert.Equal("78", root.GetProperty("EventRecordID").GetString());
     }
 
     [Fact]

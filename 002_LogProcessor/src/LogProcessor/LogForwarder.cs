@@ -280,9 +280,10 @@ public class LogForwarder
 
     private static string? GetString(JsonElement el, string name)
     {
-        // GetString throws if the property holds a number, object or bool. The catch below then
-        // turns the whole record into the verbatim fallback line.
-        return el.TryGetProperty(name, out var p) ? p.GetString() : null;
+        // A number, such as "EventID": 4624, keeps its raw JSON text. GetString throws if the
+        // property holds an object or bool, and the catch below then turns the whole record into
+        // the verbatim fallback line.
+        return el.TryGetProperty(name, out var p) ? (p.ValueKind == JsonValueKind.Number ? p.GetRawText() : p.GetString()) : null;
     }
 
     /// <summary>
@@ -369,11 +370,13 @@ public class LogForwarder
         // added only if missing, so each record stays one line on the wire.
         if (!messageQueue.TryAdd(message.EndsWith("\n") ? message : message + "\n"))
         {
-            queueFullDropCount++;
-            // Rate-limited bookkeeping of drops: at most every 10s or every 1000 drops.
-            if ((DateTime.UtcNow - lastQueueFullLogTime).TotalSeconds > 10 || queueFullDropCount % 1000 == 0)
+            // The receive loops enqueue from several threads, so the count is kept atomically.
+            int drops = Interlocked.Increment(ref queueFullDropCount);
+            // Rate-limited report of drops: at most every 10s or every 1000 drops.
+            if ((DateTime.UtcNow - lastQueueFullLogTime).TotalSeconds > 10 || drops % 1000 == 0)
             {
                 lastQueueFullLogTime = DateTime.UtcNow;
+                Logger.Log($"LogProcessor - Queue full, messages dropped so far: {drops}");
             }
         }
     }
