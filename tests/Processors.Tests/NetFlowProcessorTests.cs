@@ -45,9 +45,11 @@ public class NetFlowProcessorTests
         return (run.Process, listen);
     }
 
-    private static void Send(int port, params byte[][] parts)
+    private static void Send(int port, params byte[][] parts) => SendFrom("127.0.0.1", port, parts);
+
+    private static void SendFrom(string exporter, int port, params byte[][] parts)
     {
-        using var udp = new UdpClient();
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Parse(exporter), 0));
         udp.Send(parts.SelectMany(p => p).ToArray(), "127.0.0.1", port);
     }
 
@@ -107,20 +109,44 @@ public class NetFlowProcessorTests
     }
 
     [Fact]
+    public void EachExporterKeepsItsOwnTemplateUnderTheSameId()
+    {
+        using var h = new Harness().WithCollector();
+        int listen = StartNetFlow(h, "true").Port;
+        Send(listen, V9Header(1), TemplateFlowSet);
+        // The second exporter's template 256 holds in_bytes and in_pkts.
+        SendFrom("127.0.0.2", listen, V9Header(2), Be((0, 2), (16, 2), (256, 2), (2, 2), (1, 2), (4, 2), (2, 2), (4, 2)), Be((256, 2), (12, 2), (500, 4), (5, 4)));
+        Assert.Equal("127.0.0.2 -- [{\"in_bytes\":\"500\",\"in_pkts\":\"5\",\"tid\":\"ten\"}]", h.Next(_ => true));
+        Send(listen, V9Header(2), DataFlowSet(256));
+        Assert.Equal("127.0.0.1 -- " + V9Records, h.Next(_ => true));
+    }
+
+    [Fact]
+    public void FlowSetShorterThanItsHeaderAndTemplateWithNoFieldsDoNotStopTheCollector()
+    {
+        using var h = new Harness().WithCollector();
+        int listen = StartNetFlow(h, "true").Port;
+        Send(listen, V9Header(1), Be((300, 2), (0, 2)));
+        Send(listen, V9Header(2), Be((0, 2), (8, 2), (257, 2), (0, 2)), Be((257, 2), (12, 2), (0, 8)));
+        Send(listen, V9Header(3), TemplateFlowSet, DataFlowSet(256));
+        Assert.Equal("127.0.0.1 -- " + V9Records, h.Next(_ => true));
+    }
+
+    [Fact]
     public void ExpiredTemplatesAreEvictedFromMemoryAndDisk()
     {
         using var h = new Harness();
         Environment.SetEnvironmentVariable("ProgramW6432", h.Dir);
         var type = typeof(FieldDefinition).Assembly.GetType("NetFlowProcessor.NetflowProcessor")!;
-        var templates = (ConcurrentDictionary<ushort, (List<FieldDefinition> Fields, DateTime LearnedAt)>)
+        var templates = (ConcurrentDictionary<string, (List<FieldDefinition> Fields, DateTime LearnedAt)>)
             type.GetField("Templates", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
         var fields = new List<FieldDefinition> { new() { Type = 8, Length = 4 } };
-        templates[300] = (fields, DateTime.UtcNow - TimeSpan.FromMinutes(11));
-        templates[301] = (fields, DateTime.UtcNow);
+        templates["127.0.0.1/7/300"] = (fields, DateTime.UtcNow - TimeSpan.FromMinutes(11));
+        templates["127.0.0.1/7/301"] = (fields, DateTime.UtcNow);
 
         type.GetMethod("EvictExpiredTemplates", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
 
-        Assert.Equal(new ushort[] { 301 }, templates.Keys);
-        Assert.Equal("""{"301":[{"Type":8,"Length":4}]}""", File.ReadAllText(Path.Combine(h.Dir, "SCollector", "netflow_templates.json")));
+        Assert.Equal(new[] { "127.0.0.1/7/301" }, templates.Keys);
+        Assert.Equal("""{"127.0.0.1/7/301":[{"Type":8,"Length":4}]}""", File.ReadAllText(Path.Combine(h.Dir, "SCollector", "netflow_templates.json")));
     }
 }

@@ -19,7 +19,8 @@ namespace NetFlowProcessor
         public static string TenantID = "tenant-id";
         public static string useUDP = "false";
 
-        private static ConcurrentDictionary<ushort, (List<FieldDefinition> Fields, DateTime LearnedAt)> Templates = new ConcurrentDictionary<ushort, (List<FieldDefinition> Fields, DateTime LearnedAt)>();
+        // Template IDs are only unique per exporter and source ID, so the key is "exporterIP/sourceID/templateID".
+        private static ConcurrentDictionary<string, (List<FieldDefinition> Fields, DateTime LearnedAt)> Templates = new ConcurrentDictionary<string, (List<FieldDefinition> Fields, DateTime LearnedAt)>();
         private static ConcurrentDictionary<int, DateTime> lastTemplateLogTime = new ConcurrentDictionary<int, DateTime>();
         private static readonly TimeSpan TemplateTTL = TimeSpan.FromMinutes(10);
         private static ConcurrentQueue<string> messageQueue = new ConcurrentQueue<string>();
@@ -299,9 +300,9 @@ namespace NetFlowProcessor
     { 40000, "nf_f_username" }
 };
 
-        private static void AddTemplate(ushort templateId, List<FieldDefinition> template)
+        private static void AddTemplate(string exporter, ushort templateId, List<FieldDefinition> template)
         {
-            if (Templates.TryGetValue(templateId, out var existingTemplate) &&
+            if (Templates.TryGetValue($"{exporter}/{templateId}", out var existingTemplate) &&
                 existingTemplate.Fields.Count == template.Count &&
                 !existingTemplate.Fields.Where((t, i) => t.Type != template[i].Type || t.Length != template[i].Length).Any())
             {
@@ -309,7 +310,7 @@ namespace NetFlowProcessor
             }
 
             // Update with optional template key logging
-            Templates[templateId] = (template, DateTime.UtcNow);
+            Templates[$"{exporter}/{templateId}"] = (template, DateTime.UtcNow);
             SaveTemplatesToDisk();
             Logger.Log($"Stored Template: ID {templateId}, Field Count {template.Count}");
             for (int i = 0; i < template.Count; i++)
@@ -346,8 +347,8 @@ namespace NetFlowProcessor
                 if (File.Exists(TemplateStorePath))
                 {
                     string json = File.ReadAllText(TemplateStorePath);
-                    var dict = JsonSerializer.Deserialize<Dictionary<ushort, List<FieldDefinition>>>(
-                        json, NetFlowJsonContext.Default.DictionaryUInt16ListFieldDefinition);
+                    var dict = JsonSerializer.Deserialize<Dictionary<string, List<FieldDefinition>>>(
+                        json, NetFlowJsonContext.Default.DictionaryStringListFieldDefinition);
                     if (dict != null)
                     {
                         foreach (var kvp in dict)
@@ -369,7 +370,7 @@ namespace NetFlowProcessor
             try
             {
                 var dict = Templates.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Fields);
-                string json = JsonSerializer.Serialize(dict, NetFlowJsonContext.Default.DictionaryUInt16ListFieldDefinition);
+                string json = JsonSerializer.Serialize(dict, NetFlowJsonContext.Default.DictionaryStringListFieldDefinition);
                 File.WriteAllText(TemplateStorePath, json);
             }
             catch (Exception ex)
@@ -546,6 +547,7 @@ namespace NetFlowProcessor
             uint sourceID = ReadUInt32(reader);
 
             DateTime exportTime = DateTimeOffset.FromUnixTimeSeconds(unixSeconds).UtcDateTime;
+            string exporter = $"{clientIP}/{sourceID}";
 
             List<Dictionary<string, object>> v9records = new List<Dictionary<string,object>>();
 
@@ -554,6 +556,9 @@ namespace NetFlowProcessor
             {
                 ushort flowSetID = ReadUInt16(reader);
                 int flowSetLength = ReadUInt16(reader) - 4; // Exclude FlowSet header
+                // A length below the header's own 4 bytes would make the seeks below go backwards.
+                if (flowSetLength < 0)
+                    throw new InvalidDataException($"FlowSet {flowSetID} has length {flowSetLength + 4}, below its 4-byte header.");
                 long flowSetEndPos = reader.BaseStream.Position + flowSetLength; // Stop exactly at the boundary
 
                 if (flowSetID == 0) // Template FlowSet
@@ -576,7 +581,7 @@ namespace NetFlowProcessor
                             }
                         }
 
-                        AddTemplate(templateId, template);
+                        AddTemplate(exporter, templateId, template);
                     }
                     // Seek past any padding bytes, but don't go if we're there
                     if (reader.BaseStream.Position < flowSetEndPos)
@@ -586,14 +591,16 @@ namespace NetFlowProcessor
                 }
                 else if (flowSetID > 255) // Data FlowSet
                 {
-                    if (!Templates.TryGetValue(flowSetID, out var templateData))
+                    if (!Templates.TryGetValue($"{exporter}/{flowSetID}", out var templateData))
                     {
 
                         LogNoTemplate(flowSetID);
                         reader.BaseStream.Seek(flowSetLength, SeekOrigin.Current);
                         continue; // Skip if no template is available
                     }
-                    while (reader.BaseStream.Position + templateData.Fields.Sum(fld => fld.Length) <= flowSetEndPos)
+                    // A template whose fields add up to no bytes gives no records, as it would never advance.
+                    int recordLength = templateData.Fields.Sum(fld => fld.Length);
+                    while (recordLength > 0 && reader.BaseStream.Position + recordLength <= flowSetEndPos)
                     {
                         Dictionary<string, object> recordDict = new Dictionary<string, object>();
 
@@ -696,7 +703,7 @@ namespace NetFlowProcessor
             using var jsonStream = new MemoryStream();
             using (var writer = new Utf8JsonWriter(jsonStream, new JsonWriterOptions
             {
-                Indented = true
+                Indented = false
             }))
             {
                 writer.WriteStartArray();
@@ -710,7 +717,7 @@ namespace NetFlowProcessor
             string jsonString = System.Text.Encoding.UTF8.GetString(jsonStream.ToArray());
 
             // Clean the JSON string
-            jsonString = jsonString.Replace("\r", "").Replace("\n", "").Replace(" ", "") + "\n";
+            jsonString = jsonString.Replace("\r", "").Replace("\n", "") + "\n";
 
             EnqueueMessage(clientIP + " -- " + jsonString);
         }

@@ -47,7 +47,7 @@ namespace NetFlowProcessor
 
     // Source-generated JSON context for the template store and the flow records, whose values are
     // boxed ushort, uint, byte and string.
-    [JsonSerializable(typeof(Dictionary<ushort, List<FieldDefinition>>))]
+    [JsonSerializable(typeof(Dictionary<string, List<FieldDefinition>>))]
     [JsonSerializable(typeof(Dictionary<string, object>))]
     [JsonSerializable(typeof(ushort))]
     [JsonSerializable(typeof(uint))]
