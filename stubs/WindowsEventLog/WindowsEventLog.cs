@@ -53,7 +53,7 @@ namespace System.Diagnostics.Eventing.Reader
         public bool ReverseDirection { get; set; }
     }
 
-    public class EventRecord
+    public class EventRecord : IDisposable
     {
         private readonly XElement stored;
 
@@ -71,6 +71,8 @@ namespace System.Diagnostics.Eventing.Reader
             new XElement(e.Name.LocalName,
                 e.Attributes().Where(a => !a.IsNamespaceDeclaration).Select(a => new XAttribute(a.Name.LocalName, a.Value)),
                 e.Nodes().Select(n => n is XElement child ? Plain(child) : n));
+
+        public void Dispose() { }
     }
 
     public class EventLogReader : IDisposable

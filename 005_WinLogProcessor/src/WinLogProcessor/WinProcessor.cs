@@ -57,10 +57,12 @@ namespace WinLogProcessor
             try
             {
                 // A due time of 0 runs the first pass at once, then every 60 s.
-                // System.Threading.Timer does not wait for a running callback, so a pass longer
-                // than 60 s overlaps the next one on the same logData.
+                // System.Threading.Timer does not wait for a running callback, so a tick that
+                // comes while a pass on the same logData still runs is skipped.
                 processingTimer = new Timer(_ =>
                 {
+                    if (!Monitor.TryEnter(logData))
+                        return;
                     try
                     {
                         ProcessEventLogs(logName, logData, eventid);
@@ -69,6 +71,10 @@ namespace WinLogProcessor
                     {
                         Logger.Log($"Exception in timer callback for {logName}: {ex}");
                         EventLog.WriteEntry("SCollector", $"Exception in timer callback for {logName}: {ex}", EventLogEntryType.Error, 10);
+                    }
+                    finally
+                    {
+                        Monitor.Exit(logData);
                     }
                 }, null, 0, 60000);
 
@@ -149,6 +155,7 @@ namespace WinLogProcessor
                                     logData.LastRecordId = eventRecord.RecordId.Value;
                                     SaveLastRecordId(logData.LastRecordId, logData.FileName);
                                 }
+                                eventRecord?.Dispose();
                             }
                             else
                             {
@@ -157,6 +164,8 @@ namespace WinLogProcessor
                                 // read and sent again on the next start.
                                 while ((eventRecord = eventLogReader.ReadEvent()) != null)
                                 {
+                                    // Each record holds a native handle, released at the end of this iteration.
+                                    using var readRecord = eventRecord;
                                     string result = "";
                                     try
                                     {
@@ -233,11 +242,14 @@ namespace WinLogProcessor
                         logData.LastRecordId = record.RecordId.Value;
                         SaveLastRecordId(logData.LastRecordId, logData.FileName);
                     }
+                    record?.Dispose();
                 }
                 else
                 {
                     while ((record = reader.ReadEvent()) != null)
                     {
+                        // Each record holds a native handle, released at the end of this iteration.
+                        using var readRecord = record;
                         string result = "";
                         try
                         {
