@@ -302,7 +302,8 @@ namespace NetFlowProcessor
 
         private static void AddTemplate(string exporter, ushort templateId, List<FieldDefinition> template)
         {
-            if (Templates.TryGetValue($"{exporter}/{templateId}", out var existingTemplate) &&
+            string key = $"{exporter}/{templateId}";
+            if (Templates.TryGetValue(key, out var existingTemplate) &&
                 existingTemplate.Fields.Count == template.Count &&
                 !existingTemplate.Fields.Where((t, i) => t.Type != template[i].Type || t.Length != template[i].Length).Any())
             {
@@ -310,7 +311,7 @@ namespace NetFlowProcessor
             }
 
             // Update with optional template key logging
-            Templates[$"{exporter}/{templateId}"] = (template, DateTime.UtcNow);
+            Templates[key] = (template, DateTime.UtcNow);
             SaveTemplatesToDisk();
             Logger.Log($"Stored Template: ID {templateId}, Field Count {template.Count}");
             for (int i = 0; i < template.Count; i++)
