@@ -900,7 +900,10 @@ namespace WinLogProcessor
                 }
             }
 
-            // Shutdown: ensure all writes are flushed and resources are closed
+            // Shutdown: give the write loop up to 5 s to send what is still queued, stop it, then
+            // close the stream and the client.
+            SpinWait.SpinUntil(() => messageQueue.Count == 0, 5000);
+            StopWriteLoop();
             lock (sslStreamLock)
             {
                 try
