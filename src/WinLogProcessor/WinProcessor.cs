@@ -129,8 +129,7 @@ namespace WinLogProcessor
                         try
                         {
                             var chunkCsv = string.Join(",", chunk);
-                            string eventFilter = BuildEventQuery(passStart, chunkCsv);
-                            xpathFilter = eventFilter;
+                            xpathFilter = BuildEventQuery(passStart, chunkCsv);
                             var eventLogQuery = new EventLogQuery(logName, PathType.LogName, xpathFilter);
 
 
@@ -166,22 +165,22 @@ namespace WinLogProcessor
                                 {
                                     // Each record holds a native handle, released at the end of this iteration.
                                     using var readRecord = eventRecord;
-                                    string result = "";
+                                    string description = "";
                                     try
                                     {
                                         // Both a throw and a null give an empty description, and
                                         // the event is still processed.
-                                        result = eventRecord.FormatDescription() ?? "";
+                                        description = eventRecord.FormatDescription() ?? "";
                                     }
                                     catch
                                     {
-                                        result = "";
+                                        description = "";
                                     }
-                                    result = result.Replace("\n", "").Replace("\r", "");
+                                    description = description.Replace("\n", "").Replace("\r", "");
                                     // Newlines are already gone; this collapses whitespace after
                                     // each colon to one space, e.g. "Account Name:\t\tbob" becomes
                                     // "Account Name: bob".
-                                    string result1 = Regex.Replace(result, @":\s*", ": ");
+                                    string singleLineDescription = Regex.Replace(description, @":\s*", ": ");
                                     string xmlData = "";
                                     try
                                     {
@@ -195,7 +194,7 @@ namespace WinLogProcessor
                                     // RecordId still advances the position below.
                                     if (!string.IsNullOrEmpty(xmlData))
                                     {
-                                        ProcessEventData(xmlData, result1, logData.FileName);
+                                        ProcessEventData(xmlData, singleLineDescription, logData.FileName);
                                     }
                                     if (eventRecord.RecordId.HasValue)
                                     {
@@ -250,17 +249,17 @@ namespace WinLogProcessor
                     {
                         // Each record holds a native handle, released at the end of this iteration.
                         using var readRecord = record;
-                        string result = "";
+                        string description = "";
                         try
                         {
-                            result = record.FormatDescription() ?? "";
+                            description = record.FormatDescription() ?? "";
                         }
                         catch
                         {
-                            result = "";
+                            description = "";
                         }
-                        result = result.Replace("\n", "").Replace("\r", "");
-                        string result1 = Regex.Replace(result, @":\s*", ": ");
+                        description = description.Replace("\n", "").Replace("\r", "");
+                        string singleLineDescription = Regex.Replace(description, @":\s*", ": ");
                         string xmlData = "";
                         try
                         {
@@ -272,7 +271,7 @@ namespace WinLogProcessor
                         }
                         if (!string.IsNullOrEmpty(xmlData))
                         {
-                            ProcessEventData(xmlData, result1, logData.FileName);
+                            ProcessEventData(xmlData, singleLineDescription, logData.FileName);
                         }
                         if (record.RecordId.HasValue)
                         {
@@ -296,7 +295,7 @@ namespace WinLogProcessor
             }
         }
 
-        private static void ProcessEventData(string xmlData, string result, string FileName)
+        private static void ProcessEventData(string xmlData, string description, string FileName)
         {
             XmlDocument doc = new XmlDocument();
             try
@@ -310,7 +309,7 @@ namespace WinLogProcessor
             ns.AddNamespace("ns", "http://schemas.microsoft.com/win/2004/08/events/event");
 
             EventLogEntryData logEntry = new EventLogEntryData();
-            Dictionary<string, string> df = new Dictionary<string, string>();
+            Dictionary<string, string> dataFields = new Dictionary<string, string>();
 
             XmlNode? systemNode = doc.SelectSingleNode("/ns:Event/ns:System", ns);
             if (systemNode != null)
@@ -348,7 +347,7 @@ namespace WinLogProcessor
                 logEntry.tid = TenantID ?? "tenant_id";
                 // The System/Message node wins when present; otherwise the formatted description
                 // is used.
-                logEntry.Message = message ?? result;
+                logEntry.Message = message ?? description;
             }
 
             foreach (XmlNode dataNode in doc.SelectNodes("/ns:Event/ns:EventData/ns:Data", ns))
@@ -361,13 +360,13 @@ namespace WinLogProcessor
                     nameAttr != "TimeCreated" && nameAttr != "EventRecordID" &&
                     nameAttr != "Computer" && nameAttr != "Message")
                 {
-                    df[nameAttr] = nodeValue;
+                    dataFields[nameAttr] = nodeValue;
                 }
             }
             // Data stays unset when no named items were found.
-            if (df.Count > 0)
+            if (dataFields.Count > 0)
             {
-                logEntry.Data = df;
+                logEntry.Data = dataFields;
             }
             string jsonData = JsonSerializer.Serialize(logEntry, WinLogJsonContext.Default.EventLogEntryData);
             EnqueueMessage(jsonData);
@@ -720,13 +719,13 @@ namespace WinLogProcessor
             Logger.Log("Started Windows Event Collector");
 
             // Position files live under the Program Files folder, in SCollector.
-            string CommonAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            var lastRecordIdFileSecurity = Path.Combine(CommonAppDataPath, "SCollector", "lastRecordIdSecurity.txt");
-            var lastRecordIdFileApplication = Path.Combine(CommonAppDataPath, "SCollector", "lastRecordIdApplication.txt");
-            var lastRecordIdFileSystem = Path.Combine(CommonAppDataPath, "SCollector", "lastRecordIdSystem.txt");
-            var lastRecordIdFileDefender = Path.Combine(CommonAppDataPath, "SCollector", "lastRecordIdDefender.txt");
-            var lastRecordIdFilePowershell = Path.Combine(CommonAppDataPath, "SCollector", "lastRecordIdPowerShell.txt");
-            var folderPath = Path.Combine(CommonAppDataPath, "SCollector");
+            string programFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            var lastRecordIdFileSecurity = Path.Combine(programFilesPath, "SCollector", "lastRecordIdSecurity.txt");
+            var lastRecordIdFileApplication = Path.Combine(programFilesPath, "SCollector", "lastRecordIdApplication.txt");
+            var lastRecordIdFileSystem = Path.Combine(programFilesPath, "SCollector", "lastRecordIdSystem.txt");
+            var lastRecordIdFileDefender = Path.Combine(programFilesPath, "SCollector", "lastRecordIdDefender.txt");
+            var lastRecordIdFilePowershell = Path.Combine(programFilesPath, "SCollector", "lastRecordIdPowerShell.txt");
+            var folderPath = Path.Combine(programFilesPath, "SCollector");
             if (!Directory.Exists(folderPath))
             {
                 Directory.CreateDirectory(folderPath);
