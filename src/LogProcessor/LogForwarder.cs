@@ -443,10 +443,10 @@ public class LogForwarder
                         }
                         if (messageQueue.TryTake(out var msg, 10, token))
                         {
-                            byte[] barr = Encoding.UTF8.GetBytes(msg);
+                            byte[] encoded = Encoding.UTF8.GetBytes(msg);
                             lock (streamLock)
                             {
-                                sslStream.Write(barr, 0, barr.Length);
+                                sslStream.Write(encoded, 0, encoded.Length);
                                 sslStream.Flush();
                             }
                             Interlocked.Increment(ref totalForwarded);
