@@ -576,10 +576,6 @@ namespace NetFlowProcessor
                             ushort fieldLength = ReadUInt16(reader);
 
                             template.Add(new FieldDefinition { Type = fieldType, Length = fieldLength });
-                            if (!FieldTypeNames.TryGetValue(fieldType, out string fieldName))
-                            {
-                                fieldName = $"Unknown Field (Type {fieldType})";
-                            }
                         }
 
                         AddTemplate(exporter, templateId, template);
@@ -890,7 +886,7 @@ namespace NetFlowProcessor
 
                         if (retryCount <= 10)
                         {
-                            Logger.Log($"Attempting to reconnect Netflow Processor... (try {retryCount}/{10})");
+                            Logger.Log($"Attempting to reconnect Netflow Processor... (try {retryCount}/10)");
                             Thread.Sleep(3000); // Brief pause before next attempt
                         }
                         else
